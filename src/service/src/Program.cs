@@ -173,6 +173,9 @@ namespace Soltanex {
         }
 
         static PipeSecurity MakeSecurity() {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT) {
+                return null; // Mono's pipes take no PipeSecurity
+            }
             PipeSecurity sec = new PipeSecurity();
             sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
             sec.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null), PipeAccessRights.FullControl, AccessControlType.Allow));
