@@ -56,6 +56,7 @@ namespace Soltanex.Tests
                 finally
                 {
                     console.Kill();
+                    console.WaitForExit();
                 }
             }
         }
@@ -75,6 +76,7 @@ namespace Soltanex.Tests
                 finally
                 {
                     console.Kill();
+                    console.WaitForExit();
                 }
             }
         }
