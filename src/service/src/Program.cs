@@ -83,22 +83,22 @@ namespace Soltanex {
         }
         public static int Install() {
             string exe = System.Reflection.Assembly.GetExecutingAssembly().Location;
-            Sc("stop BelriRel");
-            Sc("delete BelriRel");
+            Sc("stop " + Program.ServiceName);
+            Sc("delete " + Program.ServiceName);
             Thread.Sleep(500);
-            int code = Sc("create BelriRel binPath= \"\\\"" + exe + "\\\"\" start= auto obj= LocalSystem DisplayName= \"Soltanex VPN\"");
+            int code = Sc("create " + Program.ServiceName + " binPath= \"\\\"" + exe + "\\\"\" start= auto obj= LocalSystem DisplayName= \"Soltanex VPN\"");
             if (code != 0) {
                 return code;
             }
-            Sc("description BelriRel \"Soltanex VPN: runs the Xray core for the TUN mode\"");
-            Sc("failure BelriRel reset= 60 actions= restart/2000/restart/5000/none/0");
-            int start = Sc("start BelriRel");
+            Sc("description " + Program.ServiceName + " \"Soltanex VPN: runs the Xray core for the TUN mode\"");
+            Sc("failure " + Program.ServiceName + " reset= 60 actions= restart/2000/restart/5000/none/0");
+            int start = Sc("start " + Program.ServiceName);
             return (start == 0 || start == 1056) ? 0 : start;
         }
         public static int Uninstall() {
-            Sc("stop BelriRel");
+            Sc("stop " + Program.ServiceName);
             Thread.Sleep(1500);
-            return Sc("delete BelriRel");
+            return Sc("delete " + Program.ServiceName);
         }
     }
 
@@ -131,7 +131,7 @@ namespace Soltanex {
         public static int RunConsole() {
             Console.OutputEncoding = Encoding.UTF8;
             Start();
-            Console.WriteLine("BelriRel " + Program.Version + " listening on \\\\.\\pipe\\" + PipeName + " (Ctrl+C to quit)");
+            Console.WriteLine(Program.ServiceName + " " + Program.Version + " listening on \\\\.\\pipe\\" + PipeName + " (Ctrl+C to quit)");
             ManualResetEvent quit = new ManualResetEvent(false);
             Console.CancelKeyPress += delegate(object s, ConsoleCancelEventArgs e) {
                 e.Cancel = true;
