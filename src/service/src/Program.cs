@@ -225,7 +225,7 @@ namespace Soltanex {
             }
         }
 
-        static string ReadLine(System.IO.Stream s) {
+        static string ReadLine(Stream s) {
             MemoryStream ms = new MemoryStream();
             int b;
             while ((b = s.ReadByte()) >= 0) {
@@ -283,7 +283,7 @@ namespace Soltanex {
                 } else if (cmd == "log") {
                     res = Ok();
                     lock (logLines) {
-                        res["log"] = string.Join("\n", new List<string>(logLines).ToArray());
+                        res["log"] = string.Join("\n", logLines);
                     }
                 } else {
                     res = Error("unknown command");
@@ -369,7 +369,7 @@ namespace Soltanex {
                 if (p.HasExited) {
                     var bad = Error("core exited with code " + p.ExitCode);
                     lock (logLines) {
-                        bad["log"] = string.Join("\n", new List<string>(logLines).ToArray());
+                        bad["log"] = string.Join("\n", logLines);
                     }
                     xray = null;
                     return bad;
